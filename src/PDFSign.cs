@@ -122,7 +122,8 @@ namespace PDFSign
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             // OpenExistingOnly fails rather than creating the store if it does not exist.
             store.Open(OpenFlags.OpenExistingOnly);
-            X509Certificate2Enumerator enumerator = store.Certificates.GetEnumerator();
+            X509Certificate2Enumerator enumerator = new X509Certificate2Collection(store.Certificates).GetEnumerator();
+            store.Close();
             while (enumerator.MoveNext())
             {
                 X509Certificate2 current = enumerator.Current;
