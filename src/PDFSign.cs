@@ -116,7 +116,6 @@ namespace PDFSign
         public CertificateRow[] GetCertificateRows()
         {
             List<CertificateRow> list = new List<CertificateRow>();
-            CertificateRow certificate = null;
             var subject = "";
             var serialNum = "";
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -153,12 +152,11 @@ namespace PDFSign
                                     subject += "-1";
                                 }
                                 serialNum = current.SerialNumber;
-                                certificate = new CertificateRow
+                                list.Add(new CertificateRow
                                 {
                                     Subject = subject,
                                     SerialNumber = serialNum
-                                };
-                                list.Add(certificate);
+                                });
                             }
                         }
                     }
