@@ -125,33 +125,33 @@ namespace PDFSign
             store.Close();
             while (enumerator.MoveNext())
             {
-                X509Certificate2 current = enumerator.Current;
+                X509Certificate2 certificate = enumerator.Current;
                 // Only certificates whose issuer matches one of these two names exactly are
                 // listed.
-                if (current.Issuer == "CN=CA of RoA, SERIALNUMBER=1, O=EKENG CJSC, C=AM" || current.Issuer == "CN=Citizen CA, SERIALNUMBER=2, O=EKENG CJSC, C=AM")
+                if (certificate.Issuer == "CN=CA of RoA, SERIALNUMBER=1, O=EKENG CJSC, C=AM" || certificate.Issuer == "CN=Citizen CA, SERIALNUMBER=2, O=EKENG CJSC, C=AM")
                 {
-                    X509ExtensionEnumerator enumerator2 = current.Extensions.GetEnumerator();
-                    while (enumerator2.MoveNext())
+                    X509ExtensionEnumerator extensionEnumerator = certificate.Extensions.GetEnumerator();
+                    while (extensionEnumerator.MoveNext())
                     {
-                        X509Extension current2 = enumerator2.Current;
+                        X509Extension extension = extensionEnumerator.Current;
                         // Key Usage is matched by its friendly name, which depends on the system
                         // language, so both the English and the Russian name are checked.
-                        if (current2.Oid.FriendlyName == "Key Usage" || current2.Oid.FriendlyName == "Использование ключа")
+                        if (extension.Oid.FriendlyName == "Key Usage" || extension.Oid.FriendlyName == "Использование ключа")
                         {
-                            if (((X509KeyUsageExtension)current2).KeyUsages.HasFlag(X509KeyUsageFlags.DigitalSignature) == true)
+                            if (((X509KeyUsageExtension)extension).KeyUsages.HasFlag(X509KeyUsageFlags.DigitalSignature) == true)
                             {
                                 // The subject is read as the text between the first three
                                 // characters and the first comma, so it assumes the subject starts
                                 // with a two-letter attribute and "=", and it throws if the
                                 // subject has no comma.
-                                subject = current.Subject.Substring(3, current.Subject.IndexOf(",") - 3);
+                                subject = certificate.Subject.Substring(3, certificate.Subject.IndexOf(",") - 3);
                                 // Only a repeat of the serial number seen just before gets the
                                 // "-1" suffix; an equal serial further back is not marked.
-                                if (serialNum == current.SerialNumber)
+                                if (serialNum == certificate.SerialNumber)
                                 {
                                     subject += "-1";
                                 }
-                                serialNum = current.SerialNumber;
+                                serialNum = certificate.SerialNumber;
                                 list.Add(new CertificateRow
                                 {
                                     Subject = subject,
