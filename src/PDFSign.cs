@@ -138,7 +138,7 @@ namespace PDFSign
                         // language, so both the English and the Russian name are checked.
                         if (extension.Oid.FriendlyName == "Key Usage" || extension.Oid.FriendlyName == "Использование ключа")
                         {
-                            if (((X509KeyUsageExtension)extension).KeyUsages.HasFlag(X509KeyUsageFlags.DigitalSignature) == true)
+                            if (((X509KeyUsageExtension)extension).KeyUsages.HasFlag(X509KeyUsageFlags.DigitalSignature))
                             {
                                 // The subject is read as the text between the first three
                                 // characters and the first comma, so it assumes the subject starts
